@@ -1,20 +1,11 @@
-using HG;
 using R2API;
 using R2API.Utils;
 using RoR2;
-using RoR2.ExpansionManagement;
-using RoR2.Orbs;
 using RoR2.UI;
 using System.Linq;
 using BepInEx;
-using BepInEx.Configuration;
 using RalvaLioVoidFiendE4;
-using EntityStates.VoidSurvivor;
-using RoR2.Projectile;
 using UnityEngine;
-using Unity.Collections;
-using UnityEngine.SceneManagement;
-using UnityEngine.Events;
 
 namespace RalvaLioVoidFiendE4 {
     public sealed class OrangeFormSwitch : MonoBehaviour {
@@ -54,7 +45,7 @@ namespace RalvaLioVoidFiendE4 {
             Subscribe();
             if (!IsOrange()) { Release(); return; }
 
-            if (!target) target = EclipseSkinRuntimeFix.NativeRenderers.GetSkinRenderers<SkinnedMeshRenderer>(this, true, null).FirstOrDefault(r => r.name == "mdlVoidSurvivorBody");
+            if (!target) target = RexSkinPack.RendererLookup.NativeRenderers.GetSkinRenderers<SkinnedMeshRenderer>(this, true, null).FirstOrDefault(r => r.name == "mdlVoidSurvivorBody");
             // A mesh other than calm or corrupted means something else owns the renderer, so back
             // off.
             if (!target || (target.sharedMesh != VoidFiendOrange.calmMesh && target.sharedMesh != VoidFiendOrange.corruptedMesh)) {

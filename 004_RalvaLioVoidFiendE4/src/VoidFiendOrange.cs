@@ -115,7 +115,7 @@ namespace RalvaLioVoidFiendE4 {
                 parameters = handle.Result;
             }
             if (!parameters) throw new InvalidOperationException("Void Fiend base parameters unavailable");
-            var renderers = EclipseSkinRuntimeFix.NativeRenderers.GetSkinRenderers<Renderer>(modelPrefab, true, parameters);
+            var renderers = RexSkinPack.RendererLookup.NativeRenderers.GetSkinRenderers<Renderer>(modelPrefab, true, parameters);
             var target = renderers.OfType<SkinnedMeshRenderer>().Single(r => r.name == Target);
             // ReadMesh matches bones by name and copies the native bindposes by position, so the
             // skeleton must be exactly 71 distinct, non-null bones.

@@ -1,5 +1,4 @@
 using BepInEx;
-using BepInEx.Configuration;
 using EntityStates;
 using RoR2;
 using R2API;

@@ -1,5 +1,5 @@
 using System.Linq;
-using EclipseSkinRuntimeFix;
+using RexSkinPack.RendererLookup;
 using RoR2;
 using UnityEngine;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using UnityEngine;
 using R2API;
 using RoR2;
+using RexSkinPack;
 
 namespace EclipseRex {
     /// <summary>

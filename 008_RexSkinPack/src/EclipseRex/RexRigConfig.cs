@@ -1,3 +1,4 @@
+using RexSkinPack;
 namespace EclipseRex {
     public static class RexRigConfig {
         /// <summary>

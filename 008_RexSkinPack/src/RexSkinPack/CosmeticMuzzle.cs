@@ -1,4 +1,3 @@
-using HG;
 using System;
 using System.Linq;
 using System.Reflection;

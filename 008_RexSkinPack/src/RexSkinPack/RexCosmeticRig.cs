@@ -1,7 +1,5 @@
 using BepInEx;
 using RoR2;
-using RoR2.Projectile;
-using RoR2.Skills;
 using System;
 using System.Collections.Generic;
 using System.Linq;
