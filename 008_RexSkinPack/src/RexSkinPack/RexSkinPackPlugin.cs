@@ -62,9 +62,10 @@ public sealed class RexSkinPackPlugin : BaseUnityPlugin {
 
   [SystemInitializer(typeof(BodyCatalog), typeof(SurvivorCatalog))]
   static IEnumerator InitializeSkins() {
-    // Without a plugin instance there is nothing to register, so the catalog gets an enumerator
-    // that finishes at once.
-    if (!instance) return Empty();
+    // Without a plugin instance, or once it has registered, there is nothing to register, so the
+    // catalog gets an enumerator that finishes at once (a second run would otherwise fail on the
+    // pack's own skin and roll the first registration back).
+    if (!instance || instance.registered) return Empty();
     // Real time is used, so the 90 second limit is not affected by the game's time scale.
     instance.deadline = Time.realtimeSinceStartup + 90.0f;
     return StartupGuard.Run(instance.Register,
