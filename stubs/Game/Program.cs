@@ -1,6 +1,5 @@
 // Stand-in of the game's executable: startup as the game runs it, the character screen, and one survivor played.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -125,8 +124,12 @@ namespace Game
 
         static void Apply(ModelSkinController controller, int index)
         {
-            var routine = controller.StartCoroutine(controller.ApplySkinAsync(index, AsyncReferenceHandleUnloadType.AtNextStageLoad));
-            for (int i = 0; i < 600 && controller.currentSkinIndex != index; i++) FrameLoop.Tick();
+            bool applied = false;
+            Action<int> done = i => applied = true;
+            controller.onSkinApplied += done;
+            controller.StartCoroutine(controller.ApplySkinAsync(index, AsyncReferenceHandleUnloadType.AtNextStageLoad));
+            for (int frame = 0; frame < 600 && !applied; frame++) FrameLoop.Tick();
+            controller.onSkinApplied -= done;
         }
 
         static void Print(Renderer renderer, string prefix, HashSet<Transform> nativeBones)
