@@ -86,6 +86,5 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public object Result => result?.Invoke();
         public AsyncOperationStatus Status => status?.Invoke() ?? AsyncOperationStatus.None;
         bool IWaitable.Ready => IsDone;
-        public AsyncOperationHandle<T> Convert<T>() => new AsyncOperationHandle<T>(new AsyncOperation<T> { Result = (T)Result, Status = Status });
     }
 }

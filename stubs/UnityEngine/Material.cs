@@ -10,7 +10,6 @@ namespace UnityEngine
     {
         public Shader() { }
         public Shader(string name) { this.name = name; }
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -27,27 +26,12 @@ namespace UnityEngine
         }
         public Shader shader { get; set; }
         public int renderQueue { get => queue ?? 2000; set => queue = value; }
-        public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); keywords.UnionWith(value ?? Array.Empty<string>()); } }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         // A material has the properties its shader declared; the stand-in's shaders declare them by being set.
         public bool HasProperty(string name) => properties.ContainsKey(name);
         public void SetTexture(string name, Texture value) => properties[name] = value;
-        public Texture GetTexture(string name) => properties.TryGetValue(name, out var v) ? v as Texture : null;
         public void SetColor(string name, Color value) => properties[name] = value;
-        public Color GetColor(string name) => properties.TryGetValue(name, out var v) && v is Color c ? c : default;
         public void SetFloat(string name, float value) => properties[name] = value;
-        public float GetFloat(string name) => properties.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetInt(string name, int value) => properties[name] = (float)value;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetVector(string name, Vector4 value) => properties[name] = value;
-        public Vector4 GetVector(string name) => properties.TryGetValue(name, out var v) && v is Vector4 f ? f : default;
-        public void SetTextureScale(string name, Vector2 value) => properties[name + "_ST.scale"] = value;
-        public void SetTextureOffset(string name, Vector2 value) => properties[name + "_ST.offset"] = value;
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public void CopyPropertiesFromMaterial(Material m) { foreach (var p in m.properties) properties[p.Key] = p.Value; keywords.UnionWith(m.keywords); }
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
@@ -88,20 +72,15 @@ namespace UnityEngine
 
         void CheckReadable() { if (!isReadable) throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts."); }
         public Color32[] GetPixels32() { CheckReadable(); return (Color32[])pixels.Clone(); }
-        public Color[] GetPixels() { CheckReadable(); return pixels.Select(p => (Color)p).ToArray(); }
-        public Color GetPixel(int x, int y) { CheckReadable(); return pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)]; }
-        public void SetPixel(int x, int y, Color c) { CheckReadable(); if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
         public void SetPixels32(Color32[] colors)
         {
             CheckReadable();
             if (colors == null || colors.Length != width * height) throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than the size of data available in the source array.");
             pixels = (Color32[])colors.Clone();
         }
-        public void SetPixels(Color[] colors) => SetPixels32(colors.Select(c => (Color32)c).ToArray());
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { CheckReadable(); if (makeNoLongerReadable) isReadable = false; }
-        public bool Reinitialize(int width, int height) { this.width = width; this.height = height; pixels = new Color32[width * height]; return true; }
 
         // Decodes a PNG or JPG; rows are stored bottom-up, as Unity stores them.
         internal bool Load(byte[] data, bool markNonReadable)
@@ -164,6 +143,5 @@ namespace UnityEngine
             try { return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(json, settings); }
             catch (Newtonsoft.Json.JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
         }
-        public static string ToJson(object obj) => Newtonsoft.Json.JsonConvert.SerializeObject(obj, settings);
     }
 }

@@ -63,8 +63,6 @@ namespace UnityEngine
             set { if (Valid(value)) { submeshes = new List<int[]> { (int[])value.Clone() }; } }
         }
         public int[] GetTriangles(int submesh) => (int[])submeshes[submesh].Clone();
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
-        public uint GetIndexCount(int submesh) => (uint)submeshes[submesh].Length;
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
         {
@@ -74,7 +72,6 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh);
         // Unity refuses indices past the vertex count, and past 65535 under a 16-bit index buffer.
         bool Valid(int[] indices)
         {
@@ -92,17 +89,9 @@ namespace UnityEngine
         public void SetVertices(Vector3[] v) => vertices = v;
         public void SetNormals(List<Vector3> v) => normals = v.ToArray();
         public void SetNormals(Vector3[] v) => normals = v;
-        public void SetTangents(List<Vector4> v) => tangents = v.ToArray();
         public void SetUVs(int channel, List<Vector2> v) { if (channel == 0) uv = v.ToArray(); }
         public void SetUVs(int channel, Vector2[] v) { if (channel == 0) uv = v; }
-        public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(vertexArray); }
-        public void GetNormals(List<Vector3> into) { into.Clear(); into.AddRange(normalArray); }
-        public void GetUVs(int channel, List<Vector2> into) { into.Clear(); if (channel == 0) into.AddRange(uvArray); }
-        public void GetBoneWeights(List<BoneWeight> into) { into.Clear(); into.AddRange(weightArray); }
-        public void GetBindposes(List<Matrix4x4> into) { into.Clear(); into.AddRange(bindposeArray); }
         public void MarkDynamic() { }
-        public void MarkModified() { }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
 
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)

@@ -26,7 +26,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !this;
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         public override string ToString() => name + " (" + GetType().FullName + ")";
-        public int GetInstanceID() => GetHashCode();
 
         // Destroy takes effect at the end of the current frame, as in Unity.
         public static void Destroy(Object obj) => Destroy(obj, 0f);
@@ -65,7 +64,6 @@ namespace UnityEngine
                 return GameObject.all.Where(g => g && g.activeInHierarchy).OfType<T>().ToArray();
             return Array.Empty<T>();
         }
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }

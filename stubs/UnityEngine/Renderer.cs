@@ -40,7 +40,6 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public Bounds localBounds { get; set; }
-        public bool HasPropertyBlock() => block != null;
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties == null || properties.IsEmpty ? null : properties.Copy();
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {
@@ -58,8 +57,6 @@ namespace UnityEngine
         public SkinQuality quality { get; set; } = SkinQuality.Auto;
         public bool updateWhenOffscreen { get; set; }
         public bool skinnedMotionVectors { get; set; } = true;
-        public float GetBlendShapeWeight(int index) => 0f;
-        public void SetBlendShapeWeight(int index, float value) { }
     }
 
     public sealed class MeshRenderer : Renderer
@@ -86,12 +83,7 @@ namespace UnityEngine
         public void Clear() => values.Clear();
         public void SetColor(string name, Color value) => values[name] = value;
         public void SetFloat(string name, float value) => values[name] = value;
-        public void SetVector(string name, Vector4 value) => values[name] = value;
         public void SetTexture(string name, Texture value) => values[name] = value;
-        public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : default;
-        public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public Vector4 GetVector(string name) => values.TryGetValue(name, out var v) && v is Vector4 f ? f : default;
-        public Texture GetTexture(string name) => values.TryGetValue(name, out var v) ? v as Texture : null;
     }
 
     // The animation system is not simulated: an Animator is a plain component.
@@ -100,7 +92,6 @@ namespace UnityEngine
         public bool applyRootMotion { get; set; }
         public float speed { get; set; } = 1f;
         public Avatar avatar { get; set; }
-        public void Rebind() { }
         public void Update(float deltaTime) { }
     }
     public sealed class Avatar : Object { }
