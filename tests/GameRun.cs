@@ -15,7 +15,7 @@ static class GameRun
     static string FindRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "Skins.sln"))) dir = dir.Parent;
+        while (!File.Exists(Path.Combine(dir.FullName, "Skins.slnx"))) dir = dir.Parent;
         return dir.FullName;
     }
 
