@@ -68,6 +68,10 @@ static class GameRun
     public static void Listed(string output, string skin)
     {
         Assert.Contains("  skin " + skin + "  token=", output);
-        Assert.Contains(output.Split('\n'), l => l.StartsWith("  SkinCatalog: ") && l.Split(':')[1].Split(',').Select(s => s.Trim()).Contains(skin));
+        Assert.True(InSkinCatalog(output, skin), output);
     }
+
+    /// <summary>Whether a SkinCatalog line of the character screen names the skin.</summary>
+    public static bool InSkinCatalog(string output, string skin)
+        => output.Split('\n').Any(l => l.StartsWith("  SkinCatalog: ") && l.Split(':')[1].Split(',').Select(s => s.Trim()).Contains(skin));
 }

@@ -28,7 +28,7 @@ public abstract class RegistrationErrors
         Assert.True(code == 0, output);
         Assert.Contains(failed + "System.IO.InvalidDataException: " + message, output);
         Assert.DoesNotContain("  skin " + skin + "  token=", output);
-        Assert.DoesNotContain(output.Split('\n'), l => l.StartsWith("  SkinCatalog: ") && l.Split(':')[1].Split(',').Select(s => s.Trim()).Contains(skin));
+        Assert.False(InSkinCatalog(output, skin), output);
         foreach (string other in Skins.Where(s => s != skin)) Listed(output, other);
         return output;
     }
