@@ -7,12 +7,13 @@ using static GameRun;
 public class PartTests
 {
     // Played on the default plugins folder: listed, worn with its meshes and materials, and the default skin back after.
+    // The pistols on plain renderers are centred in their own space: their art sits at the gun bones in the body's bind space.
     [Theory]
     [InlineData("RalvaLioAcridE1BogHopper", "CrocoMesh", "mesh=EclipseAcridE1_body", "matEclipseAcridE1_body")]
     [InlineData("RalvaLioMercenaryE3CanopyCutter", "MercSwordMesh", "mesh=EclipseMercenaryE3_sword", "matEclipseMercenaryE3_sword")]
-    [InlineData("skinRalvaLioCommandoE6", "GunMeshL", "mesh=RalvaLioCommandoE6_Pistol_l", "matRalvaLioCommandoE6")]
+    [InlineData("skinRalvaLioCommandoE6", "GunMeshL", "mesh=RalvaLioCommandoE6_Pistol_l vertices=3 center=(0.0500, 0.0500, 0.0000)", "matRalvaLioCommandoE6")]
     [InlineData("skinHuntressNightRiderPlaytest_night-rider", "HuntressMesh", "mesh=HuntressNightRiderPlaytest_night-rider", "matHuntressNightRiderPlaytest_night-rider")]
-    [InlineData("skinRalvaLioBanditE1", "BanditPistolMesh", "mesh=meshRalvaLioBanditE1_pistol", "matRalvaLioBanditE1")]
+    [InlineData("skinRalvaLioBanditE1", "BanditPistolMesh", "mesh=meshRalvaLioBanditE1_pistol vertices=3 center=(0.0500, 0.1300, 0.0000)", "matRalvaLioBanditE1")]
     public void SkinIsListedAndWorn(string skin, string renderer, string mesh, string material)
     {
         string output = Play(skin);

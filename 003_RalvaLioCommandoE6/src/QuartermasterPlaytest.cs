@@ -141,6 +141,17 @@ public sealed class QuartermasterPlaytest : BaseUnityPlugin {
             if (!gun.GetComponent<MeshFilter>()) throw new InvalidOperationException("Native pistol MeshFilter missing.");
             var pistolMesh = ReadMesh(Path.Combine(folder, "assets", "pistol-" + side + ".meshbin"), target, reference);
             pistolMesh.name = "RalvaLioCommandoE6_Pistol_" + side;
+            // A plain renderer ignores bone weights and bind poses, so each vertex is skinned once,
+            // at the model's pose, into the gun's own space.
+            var binds = reference.bindposes;
+            var skinning = target.bones.Select((b, i) => b ? gun.transform.worldToLocalMatrix * b.localToWorldMatrix * binds[i] : Matrix4x4.zero).ToArray();
+            var points = pistolMesh.vertices; var pointNormals = pistolMesh.normals; var pointWeights = pistolMesh.boneWeights;
+            for (int v = 0; v < points.Length; v++) {
+                var w = pointWeights[v]; var blend = new Matrix4x4();
+                for (int j = 0; j < 16; j++) blend[j] = skinning[w.boneIndex0][j] * w.weight0 + skinning[w.boneIndex1][j] * w.weight1 + skinning[w.boneIndex2][j] * w.weight2 + skinning[w.boneIndex3][j] * w.weight3;
+                points[v] = blend.MultiplyPoint3x4(points[v]); pointNormals[v] = blend.MultiplyVector(pointNormals[v]).normalized;
+            }
+            pistolMesh.vertices = points; pistolMesh.normals = pointNormals; pistolMesh.RecalculateBounds(); pistolMesh.RecalculateTangents();
             CharacterModel.RendererInfo gunInfo = baseParams.rendererInfos.First(r => r.renderer == gun);
             gunInfo.defaultMaterial = material; gunInfo.defaultMaterialAddress = new AssetReferenceT<Material>("");
             infos.Add(gunInfo);

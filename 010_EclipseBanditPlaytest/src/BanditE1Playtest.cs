@@ -162,6 +162,28 @@ namespace EclipseBanditPlaytest
                 string path = Path.Combine(folder, pair[1] + ".meshbin");
                 Mesh mesh = ReadMesh(path, target, referenceMesh);
                 mesh.name = "meshRalvaLioBanditE1_" + pair[1];
+                // A plain renderer ignores bone weights and bind poses, so each weapon vertex is
+                // skinned once, at the model's pose, into the weapon renderer's own space.
+                if (pair[1] != "body")
+                {
+                    Matrix4x4[] binds = referenceMesh.bindposes;
+                    Matrix4x4[] skinning = target.bones.Select((b, i) => b ? renderer.transform.worldToLocalMatrix * b.localToWorldMatrix * binds[i] : Matrix4x4.zero).ToArray();
+                    Vector3[] vertices = mesh.vertices, normals = mesh.normals;
+                    BoneWeight[] weights = mesh.boneWeights;
+                    for (int v = 0; v < vertices.Length; v++)
+                    {
+                        BoneWeight w = weights[v];
+                        Matrix4x4 blend = new Matrix4x4();
+                        for (int j = 0; j < 16; j++)
+                            blend[j] = skinning[w.boneIndex0][j] * w.weight0 + skinning[w.boneIndex1][j] * w.weight1 + skinning[w.boneIndex2][j] * w.weight2 + skinning[w.boneIndex3][j] * w.weight3;
+                        vertices[v] = blend.MultiplyPoint3x4(vertices[v]);
+                        normals[v] = blend.MultiplyVector(normals[v]).normalized;
+                    }
+                    mesh.vertices = vertices;
+                    mesh.normals = normals;
+                    mesh.RecalculateBounds();
+                    mesh.RecalculateTangents();
+                }
                 replacements.Add(new SkinDefParams.MeshReplacement { renderer = renderer, mesh = mesh, meshAddress = new AssetReferenceT<Mesh>(string.Empty) });
                 CharacterModel.RendererInfo baseInfo = flagshipParams.rendererInfos.First(r => r.renderer == renderer);
                 // Each renderer info is a copy of the stock entry, so the stock parameters stay

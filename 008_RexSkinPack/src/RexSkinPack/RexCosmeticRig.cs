@@ -90,9 +90,8 @@ namespace RexSkinPack
                     required.StartsWith("REX_Jaw_")) parent = drivers["FlowerBase"];
                 else if (required.EndsWith("_Foot"))
                 {
-                    // For a name like "REX_Leg_Foot" this takes the third '_' token, "Foot"...
-                    // wait, the third token is index 2, so "REX_FL_Foot" yields "Foot". Single
-                    // throws unless exactly one leg has that label.
+                    // For a name like "REX_Tripod_FrontL_Foot" this takes the third '_' token,
+                    // the leg label "FrontL". Single throws unless exactly one leg has that label.
                     string leg = required.Split('_')[2];
                     parent = drivers[solver.Legs.Single(l => l.Label == leg).Driver];
                 }
