@@ -57,11 +57,11 @@ namespace RalvaLioMercenaryE3
         {
             var body = BodyCatalog.FindBodyPrefab("MercBody"); if (!body) throw new InvalidOperationException("MercBody missing");
             modelPrefab = body.GetComponent<ModelLocator>().modelTransform.gameObject;
-            var skin = modelPrefab.GetComponent<ModelSkinController>();
+            var controller = modelPrefab.GetComponent<ModelSkinController>();
             // The name check stops a second copy of the skin being added if registration runs
             // again.
-            if (skin.skins.Any(s => s && s.name == "RalvaLioMercenaryE3CanopyCutter")) yield break;
-            var baseSkin = skin.skins[0];
+            if (controller.skins.Any(s => s && s.name == "RalvaLioMercenaryE3CanopyCutter")) yield break;
+            var baseSkin = controller.skins[0];
             var parameters = baseSkin.skinDefParams;
             if (!parameters && baseSkin.skinDefParamsAddress != null && baseSkin.skinDefParamsAddress.RuntimeKeyIsValid())
             {
@@ -130,7 +130,7 @@ namespace RalvaLioMercenaryE3
             var icon = ReadTexture("skin-icon.png", false);
             skinDef.icon = Sprite.Create(icon, new Rect(0, 0, icon.width, icon.height), new Vector2(.5f, .5f));
             // The skin is appended, so the existing skins keep their indices.
-            skin.skins = skin.skins.Concat(new[] { skinDef }).ToArray();
+            controller.skins = controller.skins.Concat(new[] { skinDef }).ToArray();
             registered = true; Logger.LogInfo("MERCENARY_E3_REGISTERED version=" + Version + " model=M001 unlocked=true");
         }
 

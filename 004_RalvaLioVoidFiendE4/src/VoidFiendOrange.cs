@@ -236,9 +236,9 @@ namespace RalvaLioVoidFiendE4 {
             for (var y = 0; y < 64; y++) for (var x = 0; x < 64; x++) {
                 // The two diagonals split the icon into four triangles. For example, (0,32) gives
                 // 1, (32,63) gives 0, (63,32) gives 2 and (32,0) gives 3.
-                var half = y > x ? (y <= 63 - x ? 1 : 0) : (y > 63 - x ? 2 : 3);
+                var quadrant = y > x ? (y <= 63 - x ? 1 : 0) : (y > 63 - x ? 2 : 3);
                 // A 2-pixel dark frame and 3-pixel-wide dark diagonals separate the colours.
-                pixels[y * 64 + x] = x < 2 || x > 61 || y < 2 || y > 61 || Math.Abs(y - x) < 2 || Math.Abs(y - (63 - x)) < 2 ? new Color32(48, 48, 48, 255) : colors[half];
+                pixels[y * 64 + x] = x < 2 || x > 61 || y < 2 || y > 61 || Math.Abs(y - x) < 2 || Math.Abs(y - (63 - x)) < 2 ? new Color32(48, 48, 48, 255) : colors[quadrant];
             }
             // Apply with makeNoLongerReadable set frees the CPU copy of the pixels after upload.
             icon.SetPixels32(pixels); icon.Apply(false, true); return Sprite.Create(icon, new Rect(0, 0, 64, 64), new Vector2(.5f, .5f));

@@ -153,9 +153,9 @@ namespace RalvaLioChefE2
                 if(!fallback||fallback.bindposes.Length!=61)throw new InvalidOperationException("Missing fallback mesh "+boneRendererName);
                 fallbackMeshes.Add(boneRendererName,fallback);
             }
-            var display=SurvivorCatalog.FindSurvivorDefFromBody(body);
-            if(!display||!display.displayPrefab)throw new InvalidOperationException("CHEF display unavailable");
-            var displayModel=display.displayPrefab.GetComponentInChildren<CharacterModel>(true);
+            var survivor=SurvivorCatalog.FindSurvivorDefFromBody(body);
+            if(!survivor||!survivor.displayPrefab)throw new InvalidOperationException("CHEF display unavailable");
+            var displayModel=survivor.displayPrefab.GetComponentInChildren<CharacterModel>(true);
             if(!displayModel)throw new InvalidOperationException("CHEF display model unavailable");
             displayModelPrefab=displayModel.gameObject;
             PrepareTemplate(modelPrefab);

@@ -246,17 +246,17 @@ public sealed class HuntressNightRiderPlaytest : BaseUnityPlugin
 
     Mesh ReadMesh(string path, SkinnedMeshRenderer renderer, Mesh reference)
     {
-        using var stream = new BinaryReader(File.OpenRead(path));
-        if (new string(stream.ReadChars(4)) != "HEP1") throw new InvalidDataException("Invalid mesh signature.");
-        int vertexCount=stream.ReadInt32(), indexCount=stream.ReadInt32(), boneCount=stream.ReadInt32();
+        using var reader = new BinaryReader(File.OpenRead(path));
+        if (new string(reader.ReadChars(4)) != "HEP1") throw new InvalidDataException("Invalid mesh signature.");
+        int vertexCount=reader.ReadInt32(), indexCount=reader.ReadInt32(), boneCount=reader.ReadInt32();
         // Bone count must be exactly 69, matching the renderer filter used to pick the target;
         // indexCount must be a multiple of 3 so every triangle is complete.
         if (vertexCount<3||vertexCount>200000||indexCount<3||indexCount>1200000||indexCount%3!=0||boneCount!=69) throw new InvalidDataException("Invalid mesh dimensions.");
         var map=new int[boneCount];
         for (int i=0;i<boneCount;++i)
         {
-            int length=stream.ReadInt32(); if(length<1||length>128)throw new InvalidDataException("Invalid bone name.");
-            string name=Encoding.UTF8.GetString(stream.ReadBytes(length));
+            int length=reader.ReadInt32(); if(length<1||length>128)throw new InvalidDataException("Invalid bone name.");
+            string name=Encoding.UTF8.GetString(reader.ReadBytes(length));
             // Maps the file's bone order onto the renderer's bone array by name, so the file may
             // list bones in any order; the first transform with a matching name wins.
             map[i]=Array.FindIndex(renderer.bones,t=>t&&t.name==name); if(map[i]<0)throw new InvalidDataException("Missing reference bone: "+name);
@@ -264,21 +264,21 @@ public sealed class HuntressNightRiderPlaytest : BaseUnityPlugin
         var vertices=new Vector3[vertexCount];var normals=new Vector3[vertexCount];var uvs=new Vector2[vertexCount];var weights=new BoneWeight[vertexCount];
         for(int v=0;v<vertexCount;v++)
         {
-            vertices[v]=new Vector3(stream.ReadSingle(),stream.ReadSingle(),stream.ReadSingle());normals[v]=new Vector3(stream.ReadSingle(),stream.ReadSingle(),stream.ReadSingle());uvs[v]=new Vector2(stream.ReadSingle(),stream.ReadSingle());
+            vertices[v]=new Vector3(reader.ReadSingle(),reader.ReadSingle(),reader.ReadSingle());normals[v]=new Vector3(reader.ReadSingle(),reader.ReadSingle(),reader.ReadSingle());uvs[v]=new Vector2(reader.ReadSingle(),reader.ReadSingle());
             // Bone indices are range-checked against the file's own bone list before remapping, so
             // a bad index fails here instead of producing a wrong renderer bone.
-            var bones=new int[4];for(int j=0;j<4;j++){int b=stream.ReadInt32();if(b<0||b>=boneCount)throw new InvalidDataException("Bone out of range.");bones[j]=map[b];}
-            var values=new float[4];for(int j=0;j<4;j++)values[j]=stream.ReadSingle();
+            var bones=new int[4];for(int j=0;j<4;j++){int b=reader.ReadInt32();if(b<0||b>=boneCount)throw new InvalidDataException("Bone out of range.");bones[j]=map[b];}
+            var values=new float[4];for(int j=0;j<4;j++)values[j]=reader.ReadSingle();
             // Weights must be finite, non-negative and sum to 1 within 0.002; for example 0.5,
             // 0.3, 0.2, 0.0 passes, while 0.5, 0.5, 0.1, 0.0 (sum 1.1) is rejected.
             if(values.Any(n=>float.IsNaN(n)||float.IsInfinity(n)||n<0)||Math.Abs(values.Sum()-1)>.002f)throw new InvalidDataException("Invalid skin weight.");
             if(!Finite(vertices[v])||!Finite(normals[v]))throw new InvalidDataException("Non-finite vertex.");
             weights[v]=new BoneWeight{boneIndex0=bones[0],boneIndex1=bones[1],boneIndex2=bones[2],boneIndex3=bones[3],weight0=values[0],weight1=values[1],weight2=values[2],weight3=values[3]};
         }
-        var triangles=new int[indexCount];for(int i=0;i<indexCount;i++){triangles[i]=stream.ReadInt32();if(triangles[i]<0||triangles[i]>=vertexCount)throw new InvalidDataException("Triangle out of range.");}
+        var triangles=new int[indexCount];for(int i=0;i<indexCount;i++){triangles[i]=reader.ReadInt32();if(triangles[i]<0||triangles[i]>=vertexCount)throw new InvalidDataException("Triangle out of range.");}
         // The file must end exactly after the last index, so a header that understates the counts
         // is rejected rather than leaving data unread.
-        if(stream.BaseStream.Position!=stream.BaseStream.Length)throw new InvalidDataException("Unexpected trailing mesh data.");
+        if(reader.BaseStream.Position!=reader.BaseStream.Length)throw new InvalidDataException("Unexpected trailing mesh data.");
         // Bind poses come from the reference mesh, which is valid only because the 69-bone count
         // was checked against it before this call. Indices switch to 32-bit above 65535 vertices.
         var output=new Mesh{name="CommandoHuntressNightRiderPlaytest",indexFormat=vertexCount>65535?IndexFormat.UInt32:IndexFormat.UInt16,vertices=vertices,normals=normals,uv=uvs,boneWeights=weights,bindposes=reference.bindposes,triangles=triangles};

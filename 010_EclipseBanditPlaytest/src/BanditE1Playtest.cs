@@ -88,15 +88,15 @@ namespace EclipseBanditPlaytest
             // The first skin is taken as the stock look that both the materials and the renderer
             // list are copied from.
             SkinDef baseSkin = controller.skins[0];
-            SkinDefParams flagshipParams = baseSkin.skinDefParams;
-            if (!flagshipParams && baseSkin.skinDefParamsAddress != null && baseSkin.skinDefParamsAddress.RuntimeKeyIsValid())
+            SkinDefParams baseParams = baseSkin.skinDefParams;
+            if (!baseParams && baseSkin.skinDefParamsAddress != null && baseSkin.skinDefParamsAddress.RuntimeKeyIsValid())
             {
                 AsyncOperationHandle<SkinDefParams> handle = Addressables.LoadAssetAsync<SkinDefParams>(baseSkin.skinDefParamsAddress.RuntimeKey);
                 retainedAssets.Add(handle);
                 while (!handle.IsDone) { CheckLoadDeadline("base parameters"); yield return null; }
-                flagshipParams = handle.Result;
+                baseParams = handle.Result;
             }
-            if (!flagshipParams) throw new InvalidOperationException("Bandit base parameters unavailable.");
+            if (!baseParams) throw new InvalidOperationException("Bandit base parameters unavailable.");
 
             Renderer[] modelRenderers = modelPrefab.GetComponentsInChildren<Renderer>(true);
             SkinnedMeshRenderer target = modelRenderers.OfType<SkinnedMeshRenderer>().Single(r => r.name == "Bandit2BodyMesh");
@@ -107,7 +107,7 @@ namespace EclipseBanditPlaytest
             // entry, or its address, then supplies the mesh whose bindposes are reused.
             if (!referenceMesh)
             {
-                SkinDefParams.MeshReplacement replacement = flagshipParams.meshReplacements.First(r => r.renderer == target);
+                SkinDefParams.MeshReplacement replacement = baseParams.meshReplacements.First(r => r.renderer == target);
                 referenceMesh = replacement.mesh;
                 if (!referenceMesh && replacement.meshAddress != null && replacement.meshAddress.RuntimeKeyIsValid())
                 {
@@ -120,7 +120,7 @@ namespace EclipseBanditPlaytest
             if (!referenceMesh || referenceMesh.bindposes.Length != target.bones.Length)
                 throw new InvalidOperationException("Native bindposes unavailable or mismatched.");
 
-            CharacterModel.RendererInfo info = flagshipParams.rendererInfos.First(r => r.renderer == target);
+            CharacterModel.RendererInfo info = baseParams.rendererInfos.First(r => r.renderer == target);
             Material nativeMaterial = info.defaultMaterial;
             if (!nativeMaterial && info.defaultMaterialAddress != null && info.defaultMaterialAddress.RuntimeKeyIsValid())
             {
@@ -185,7 +185,7 @@ namespace EclipseBanditPlaytest
                     mesh.RecalculateTangents();
                 }
                 replacements.Add(new SkinDefParams.MeshReplacement { renderer = renderer, mesh = mesh, meshAddress = new AssetReferenceT<Mesh>(string.Empty) });
-                CharacterModel.RendererInfo baseInfo = flagshipParams.rendererInfos.First(r => r.renderer == renderer);
+                CharacterModel.RendererInfo baseInfo = baseParams.rendererInfos.First(r => r.renderer == renderer);
                 // Each renderer info is a copy of the stock entry, so the stock parameters stay
                 // unchanged while the copy points at the new material.
                 baseInfo.defaultMaterial = material;

@@ -29,16 +29,16 @@ namespace EclipseRex {
                 // is defined and h stays real; reachErrors gets how far the clamp moved it.
                 double d=Math.Max(Math.Abs(L1-L2)+1e-5, Math.Min(L1+L2-1e-5, raw)); reachErrors[i]=Math.Abs(raw-d);
                 // With L1 = L2 = 1 and d = 1, q = 0.5 and h = sqrt(0.75), about 0.866.
-                V3 kneeWorld=hip+dir*d; double q=(L1*L1-L2*L2+d*d)/(2d*d), h=Math.Sqrt(Math.Max(0d,L1*L1-q*q));
+                V3 footWorld=hip+dir*d; double q=(L1*L1-L2*L2+d*d)/(2d*d), h=Math.Sqrt(Math.Max(0d,L1*L1-q*q));
                 // The knee bends toward the rest foot's horizontal offset from the hip; if that is
                 // parallel to the leg, a sideways axis is used in its place.
                 V3 pole=root.Direction(new V3(l.Foot.x-l.Hip.x,l.Foot.y-l.Hip.y,0d)); pole=pole-dir*V3.Dot(pole,dir); if (pole.Length<1e-8) pole=V3.Cross(dir,new V3(0,0,1));
                 V3 bend=hip+dir*q+pole.Unit()*h;
                 M4 upper=M4.Align(l.Knee-l.Hip,bend-hip)*l.UpperRest.Rotation(); upper.Translation=hip;
-                M4 lower=M4.Align(l.Foot-l.Knee,kneeWorld-bend)*l.LowerRest.Rotation(); lower.Translation=bend;
+                M4 lower=M4.Align(l.Foot-l.Knee,footWorld-bend)*l.LowerRest.Rotation(); lower.Translation=bend;
                 // The foot helper keeps the driver's rotation relative to its idle pose and is
                 // placed at the clamped reach point.
-                M4 footPose=(driver.Rotation()*l.IdleDriverInverse*l.FootRest.Rotation()); footPose.Translation=kneeWorld;
+                M4 footPose=(driver.Rotation()*l.IdleDriverInverse*l.FootRest.Rotation()); footPose.Translation=footWorld;
                 string p="REX_Tripod_"+l.Label+"_"; result.Add(p+"Upper",upper); result.Add(p+"Lower",lower); result.Add(p+"Foot",footPose);
             }
             result.Add("REX_Plant", native["FlowerBase"]*plantCorrection);

@@ -81,22 +81,22 @@ namespace RexSkinPack
             for (int i = 90; i < d.Names.Length; i++)
             {
                 GameObject g = new GameObject(d.Names[i]); Transform t = g.transform;
-                string required = d.Names[i];
+                string helperName = d.Names[i];
                 Transform parent = container.transform;
                 // Jaw helpers, and a plant that is neither rigid nor anchored to the platform,
                 // follow FlowerBase. Foot helpers follow their leg's driver. Every other helper
                 // sits under the container.
-                if ((required == "REX_Plant" && !solver.RigidPlant && !solver.AnchorPlantToPlatform) ||
-                    required.StartsWith("REX_Jaw_")) parent = drivers["FlowerBase"];
-                else if (required.EndsWith("_Foot"))
+                if ((helperName == "REX_Plant" && !solver.RigidPlant && !solver.AnchorPlantToPlatform) ||
+                    helperName.StartsWith("REX_Jaw_")) parent = drivers["FlowerBase"];
+                else if (helperName.EndsWith("_Foot"))
                 {
                     // For a name like "REX_Tripod_FrontL_Foot" this takes the third '_' token,
                     // the leg label "FrontL". Single throws unless exactly one leg has that label.
-                    string leg = required.Split('_')[2];
+                    string leg = helperName.Split('_')[2];
                     parent = drivers[solver.Legs.Single(l => l.Label == leg).Driver];
                 }
                 t.SetParent(parent, false);
-                helpers.Add(required, t); customBones[i] = t;
+                helpers.Add(helperName, t); customBones[i] = t;
             }
             authorToRenderer = d.RendererToAuthor.Inverse();
             // At most one attachment may have a mount driver; SingleOrDefault throws on two or
@@ -216,8 +216,8 @@ namespace RexSkinPack
                 // 0.12 s. At 60 fps that is about 0.139 per frame, so roughly 7 frames.
                 solver.AirborneWeight = Mathf.MoveTowards((float)solver.AirborneWeight, airborne ? 1f : 0f, Time.deltaTime / 0.12f);
             }
-            double[] retraction;
-            Dictionary<string, M4> solved = solver.Solve(local, out retraction);
+            double[] reachErrors;
+            Dictionary<string, M4> solved = solver.Solve(local, out reachErrors);
             foreach (var result in solved)
             {
                 Transform t = helpers[result.Key];

@@ -139,13 +139,13 @@ public sealed class RexSkinPackPlugin : BaseUnityPlugin {
         r.name == "TreebotBotMesh");
     Mesh mesh = target.sharedMesh;
     if (!mesh) {
-      var rendererInfo = defaultParams.meshReplacements.First(r =>
+      var meshReplacement = defaultParams.meshReplacements.First(r =>
           r.renderer == target);
-      mesh = rendererInfo.mesh;
-      if (!mesh && rendererInfo.meshAddress != null &&
-          rendererInfo.meshAddress.RuntimeKeyIsValid()) {
+      mesh = meshReplacement.mesh;
+      if (!mesh && meshReplacement.meshAddress != null &&
+          meshReplacement.meshAddress.RuntimeKeyIsValid()) {
         var meshHandle = Addressables.LoadAssetAsync<Mesh>(
-            rendererInfo.meshAddress.RuntimeKey);
+            meshReplacement.meshAddress.RuntimeKey);
         retained.Add(meshHandle);
         while (!meshHandle.IsDone) { CheckDeadline(); yield return null; }
         mesh = meshHandle.Result;
