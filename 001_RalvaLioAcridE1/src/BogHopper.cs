@@ -154,8 +154,7 @@ namespace RalvaLioAcridE1
                 // Copying the game's material keeps its shader and keywords; the settings below
                 // then turn off normal mapping, emission, flowmap, forced specular and limb
                 // removal.
-                var replacementMaterial = new Material(referenceMaterial) { name = "matEclipseAcridE1_" + part };
-                var material = replacementMaterial;
+                var material = new Material(referenceMaterial) { name = "matEclipseAcridE1_" + part };
                 material.SetTexture("_MainTex", ReadTexture("albedo-spec.png", false));
                 material.SetTexture("_NormalTex", ReadTexture("normal.png", true));
                 material.SetColor("_Color", Color.white);

@@ -76,8 +76,7 @@ namespace EclipseBanditPlaytest
             Logger.LogInfo("BANDIT_E1_PLAYTEST_REGISTRATION_BEGIN version=" + Version + " revision=M005");
             GameObject body = BodyCatalog.FindBodyPrefab("Bandit2Body");
             if (!body) throw new InvalidOperationException("Bandit2Body missing.");
-            ModelLocator locator = body.GetComponent<ModelLocator>();
-            modelPrefab = locator.modelTransform.gameObject;
+            modelPrefab = body.GetComponent<ModelLocator>().modelTransform.gameObject;
             ModelSkinController controller = modelPrefab.GetComponent<ModelSkinController>();
             if (!controller || controller.skins == null || controller.skins.Length == 0)
                 throw new InvalidOperationException("Bandit base skin missing.");
@@ -159,8 +158,7 @@ namespace EclipseBanditPlaytest
                 // Only the body is a skinned renderer; the weapons are plain mesh renderers and
                 // need a MeshFilter for a mesh replacement to apply.
                 if (pair[1] != "body" && !renderer.GetComponent<MeshFilter>()) throw new InvalidOperationException("Weapon MeshFilter missing: " + pair[0]);
-                string path = Path.Combine(folder, pair[1] + ".meshbin");
-                Mesh mesh = ReadMesh(path, target, referenceMesh);
+                Mesh mesh = ReadMesh(Path.Combine(folder, pair[1] + ".meshbin"), target, referenceMesh);
                 mesh.name = "meshRalvaLioBanditE1_" + pair[1];
                 // A plain renderer ignores bone weights and bind poses, so each weapon vertex is
                 // skinned once, at the model's pose, into the weapon renderer's own space.

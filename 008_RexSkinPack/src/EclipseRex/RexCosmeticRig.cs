@@ -40,8 +40,7 @@ namespace EclipseRex {
             if (originalBones.Length != 90) throw new InvalidOperationException("REX renderer already has an unexpected bone layout");
             var byName = originalBones.ToDictionary(b => b.name, b => b);
             drivers = DriverNames.ToDictionary(n => n, n => byName[n]);
-            var containerObject = new GameObject("EclipseREX_CosmeticHelpers");
-            container = containerObject; container.transform.SetParent(target.transform, false); helpers = new Dictionary<string, Transform>();
+            container = new GameObject("EclipseREX_CosmeticHelpers"); container.transform.SetParent(target.transform, false); helpers = new Dictionary<string, Transform>();
             customBones = new Transform[100];
             for (int i=0;i<90;i++) customBones[i]=byName[d.Names[i]];
             for (int i=90;i<100;i++) {

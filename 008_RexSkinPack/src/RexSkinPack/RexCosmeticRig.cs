@@ -80,7 +80,7 @@ namespace RexSkinPack
             for (int i = 0; i < 90; i++) customBones[i] = drivers[d.Names[i]];
             for (int i = 90; i < d.Names.Length; i++)
             {
-                GameObject g = new GameObject(d.Names[i]); Transform t = g.transform;
+                Transform t = new GameObject(d.Names[i]).transform;
                 string helperName = d.Names[i];
                 Transform parent = container.transform;
                 // Jaw helpers, and a plant that is neither rigid nor anchored to the platform,
@@ -231,7 +231,7 @@ namespace RexSkinPack
                 if (!Finite(scale.x) || !Finite(scale.y) || !Finite(scale.z) || !Finite(local_.determinant) || scale.x < 1e-6 || scale.y < 1e-6 || scale.z < 1e-6 || local_.determinant <= 0f)
                     throw new InvalidOperationException("Invalid cosmetic pose scale");
                 t.localPosition = local_.GetColumn(3);
-                t.localRotation = Quaternion.LookRotation((Vector3)(local_.GetColumn(2) / (float)scale.z), (Vector3)(local_.GetColumn(1) / (float)scale.y));
+                t.localRotation = Quaternion.LookRotation((Vector3)(local_.GetColumn(2) / scale.z), (Vector3)(local_.GetColumn(1) / scale.y));
                 t.localScale = scale;
             }
             if (cosmeticMuzzle != null)
@@ -246,7 +246,7 @@ namespace RexSkinPack
                 if (!Finite(scale.x) || !Finite(scale.y) || !Finite(scale.z) || !Finite(local_.determinant) || scale.x < 1e-6 || scale.y < 1e-6 || scale.z < 1e-6 || local_.determinant <= 0f)
                     throw new InvalidOperationException("Invalid cosmetic muzzle frame");
                 proxy.localPosition = local_.GetColumn(3);
-                proxy.localRotation = Quaternion.LookRotation((Vector3)(local_.GetColumn(2) / (float)scale.z), (Vector3)(local_.GetColumn(1) / (float)scale.y));
+                proxy.localRotation = Quaternion.LookRotation((Vector3)(local_.GetColumn(2) / scale.z), (Vector3)(local_.GetColumn(1) / scale.y));
                 proxy.localScale = scale;
             }
         }

@@ -184,7 +184,7 @@ public sealed class RexSkinPackPlugin : BaseUnityPlugin {
         treebotSurvivor.displayPrefab.GetComponentInChildren<CharacterModel>(true);
     if (!displayModel) throw new InvalidOperationException("REX display model missing");
     SkinnedMeshRenderer displayTarget = RendererLookup.NativeRenderers.GetSkinRenderers<
-        SkinnedMeshRenderer>(displayModel, true, (SkinDefParams)null).Single(r => r.name ==
+        SkinnedMeshRenderer>(displayModel, true, null).Single(r => r.name ==
         "TreebotBotMesh");
     // One empty mesh is shared by every skin to hide the root, leaflet and flower renderers.
     Mesh emptyVisual = new Mesh();
