@@ -236,8 +236,8 @@ namespace EclipseBanditPlaytest
                 for (int x = 0; x < 64; x++)
                 {
                     // Splits the square along both diagonals into four triangles, one colour each:
-                    // left, top, bottom and right regions take indices 1, 0, 3 and 2 of the array
-                    // in some order, so the array needs at least four entries.
+                    // left, top, bottom and right regions take indices 1, 0, 3 and 2 of the array,
+                    // so the array needs at least four entries.
                     int colour = y > x ? (y <= 63 - x ? 1 : 0) : y > 63 - x ? 2 : 3;
                     // A two-pixel dark border and dark diagonal lines of about three pixels are
                     // drawn over the four colour regions.

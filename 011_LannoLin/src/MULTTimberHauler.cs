@@ -240,8 +240,8 @@ rendererInfo.defaultMaterialAddress.RuntimeKey);
                 for (int x = 0; x < 64; x++)
                 {
                     // The icon is split by its two diagonals into four triangles, using colors 0
-                    // to 3: 0 along the bottom edge, 1 on the left, 2 on the right and 3 along the
-                    // top. The 2-pixel border and the diagonals are drawn dark grey over them.
+                    // to 3: 0 along the top edge, 1 on the left, 2 on the right and 3 along the
+                    // bottom. The 2-pixel border and the diagonals are drawn dark grey over them.
                     int c = y > x ? (y <= 63 - x ? 1 : 0) : (y > 63 - x ? 2 : 3);
                     pixels[y * 64 + x] = x < 2 || x > 61 || y < 2 || y > 61 || Math.Abs(y - x) < 2 || Math.Abs(y - (63 - x)) < 2
                         ? new Color32(48, 48, 48, 255) : colors[c];
