@@ -168,7 +168,7 @@ public sealed class QuartermasterPlaytest : BaseUnityPlugin {
         // The outfit is appended after the existing skins, so the default skin stays at index 0
         // and the indices of the existing skins are unchanged.
         controller.skins = controller.skins.Concat(new[] { skin }).ToArray(); registered = true;
-        Logger.LogInfo("RALVALIO_COMMANDO_E6_REGISTERED count=1 revision=003 unlocked=true version=0.1.2");
+        Logger.LogInfo("RALVALIO_COMMANDO_E6_REGISTERED count=1 revision=003 unlocked=true version=" + Version);
     }
 
     static Sprite CreateIcon(Color32[] colors) {

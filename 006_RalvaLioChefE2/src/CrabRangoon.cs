@@ -18,7 +18,7 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace RalvaLioChefE2
 {
-    [BepInPlugin("ralvalio.chef.e2","CHEF - Crab Rangoon (Playtest)","0.1.0"),BepInDependency("com.bepis.r2api",BepInDependency.DependencyFlags.HardDependency),BepInDependency("com.bepis.r2api.language",BepInDependency.DependencyFlags.HardDependency)]
+    [BepInPlugin(Guid,"CHEF - Crab Rangoon (Playtest)",Version),BepInDependency("com.bepis.r2api",BepInDependency.DependencyFlags.HardDependency),BepInDependency("com.bepis.r2api.language",BepInDependency.DependencyFlags.HardDependency)]
     public sealed class CrabRangoon:BaseUnityPlugin
     {
         public const string Guid="ralvalio.chef.e2",Version="0.1.0",SkinId="RalvaLioChefE2CrabRangoon";

@@ -68,7 +68,7 @@ namespace RalvaLioMULT {
         }
 
         IEnumerator RegisterAsync() {
-            Logger.LogInfo("RALVALIO_MULT_E1_REGISTRATION_BEGIN async loader 0.1.0");
+            Logger.LogInfo("RALVALIO_MULT_E1_REGISTRATION_BEGIN async loader " + Version);
             GameObject bodyPrefab = BodyCatalog.FindBodyPrefab("ToolbotBody");
             if (!bodyPrefab) throw new InvalidOperationException("ToolbotBody is missing.");
             modelPrefab = bodyPrefab.GetComponent<ModelLocator>().modelTransform.gameObject;
